@@ -1,0 +1,10 @@
+using YahooCampaignEditor.Notifications.Migrations;
+
+namespace YahooCampaignEditor.Notifications
+{
+    public interface INotificationLiteDbMigration
+    {
+        ushort Version { get; }
+        void Migrate(LiteDB.LiteDatabase db);
+    }
+}

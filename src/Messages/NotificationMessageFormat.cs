@@ -1,0 +1,10 @@
+namespace YahooCampaignEditor.Notifications.Messages
+{
+    public enum NotificationMessageFormat
+    {
+        PlainText,
+        Markdown,
+
+        Xaml
+    }
+}

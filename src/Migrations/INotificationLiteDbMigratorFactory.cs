@@ -1,0 +1,7 @@
+namespace YahooCampaignEditor.Notifications.Migrations
+{
+    public interface INotificationLiteDbMigratorFactory
+    {
+        NotificationLiteDbMigrator Create();
+    }
+}
