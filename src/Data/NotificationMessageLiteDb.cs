@@ -192,10 +192,10 @@ namespace YahooCampaignEditor.Notifications.Data
         /// </summary>
         public void MigrationOnce()
         {
-            MigrationOnce(new LiteDatabase(_filePath));
+            MigrationOnce(new LiteDatabase(new ConnectionString(_filePath) { Connection = ConnectionType.Shared }));
         }
 
-        private void OnMessageCollection(Action<LiteCollection<NotificationMessage>> action)
+        private void OnMessageCollection(Action<ILiteCollection<NotificationMessage>> action)
         {
             OnMessageCollection<bool>(col =>
             {
@@ -206,12 +206,12 @@ namespace YahooCampaignEditor.Notifications.Data
 
         private LiteDatabase NewDb()
         {
-            var db = new LiteDatabase(_filePath);
+            var db = new LiteDatabase(new ConnectionString(_filePath) { Connection = ConnectionType.Shared });
             MigrationOnce(db);
             return db;
         }
 
-        private T OnMessageCollection<T>(Func<LiteCollection<NotificationMessage>, T> func)
+        private T OnMessageCollection<T>(Func<ILiteCollection<NotificationMessage>, T> func)
         {
             var unLockedDb = _threadLocalDb.Value;
             var lockedOrNewDb = unLockedDb ?? NewDb();
@@ -230,9 +230,9 @@ namespace YahooCampaignEditor.Notifications.Data
             }
         }
 
-        private void DeleteIfExpired(LiteCollection<NotificationMessage> messages)
+        private void DeleteIfExpired(ILiteCollection<NotificationMessage> messages)
         {
-            messages.Delete(NotificationUtility.IsExpiredExpression);
+            messages.DeleteMany(NotificationUtility.IsExpiredExpression);
         }
 
         private readonly INotificationLiteDbMigratorFactory _migratorFactory;

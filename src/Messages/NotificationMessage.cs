@@ -49,6 +49,7 @@ namespace YahooCampaignEditor.Notifications.Messages
         /// <summary>
         /// Derived from the Ulid each time it is read, and null when there is no Ulid.
         /// </summary>
+        [YamlIgnore]
         public DateTime? Timestamp => !String.IsNullOrEmpty(Ulid) ? NUlid.Ulid.Parse(Ulid).Time.LocalDateTime : default(DateTime?);
 
         public string TitleJa { get; set; }
@@ -96,12 +97,12 @@ namespace YahooCampaignEditor.Notifications.Messages
                 // Both bounds are inclusive, and a bound that is missing or fails to parse is
                 // ignored. For example, with 1.2.0 to 1.4.0, versions 1.1.9 and 1.4.1 fail while
                 // 1.2.0 and 1.4.0 pass.
-                if (SemanticVersion.TryParse(LimitedFromVersion, out var limitedFrom) && checkVersion.CompareTo(limitedFrom) == -1)
+                if (SemanticVersion.TryParse(LimitedFromVersion, out var limitedFrom) && checkVersion.CompareTo(limitedFrom) < 0)
                 {
                     return false;
                 }
 
-                if (SemanticVersion.TryParse(TargetFromVersion, out var targetFrom) && checkVersion.CompareTo(targetFrom) == 1)
+                if (SemanticVersion.TryParse(TargetFromVersion, out var targetFrom) && checkVersion.CompareTo(targetFrom) > 0)
                 {
                     return false;
                 }

@@ -33,18 +33,18 @@ namespace YahooCampaignEditor.Notifications.Migrations
         
         public void Execute(LiteDatabase db)
         {
-            if (db.Engine.UserVersion < _maxVersion)
+            if (db.UserVersion < _maxVersion)
             {
                 // Runs only versions above the stored UserVersion, in ascending order. For
                 // example, stored 1 with migrations 1, 2 and 3 runs 2 then 3.
                 foreach (var v in _versionMigrations.Keys.OrderBy(v => v).ToArray())
                 {
-                    if (db.Engine.UserVersion >= v)
+                    if (db.UserVersion >= v)
                         continue;
                     _versionMigrations[v].Migrate(db);
                     // Recorded after each step, so a failure leaves the version of the last
                     // completed migration.
-                    db.Engine.UserVersion = v;
+                    db.UserVersion = v;
                 }
             }
         }
