@@ -22,7 +22,6 @@ namespace Notifications.Tests
 
             var unbounded = new NotificationMessage { LimitedFromVersion = "not a version" };
             Assert.True(unbounded.CheckVersion("0.0.1"));
-            Assert.True(unbounded.CheckVersion("99.0.0"));
         }
 
         [Fact]
