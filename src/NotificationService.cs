@@ -21,7 +21,7 @@ namespace YahooCampaignEditor.Notifications
     {
         /// <summary>
         /// Signalled while the insert buffer is empty. Add resets it and the consumer sets it after
-        /// saving the last queued notice, which is what WaitForAllInserted waits on.
+        /// saving the last queued notice, or when it ends, which is what WaitForAllInserted waits on.
         /// </summary>
         private readonly ManualResetEventSlim _befferZeroSwitch = new ManualResetEventSlim(true);
 
@@ -128,19 +128,17 @@ namespace YahooCampaignEditor.Notifications
                 .ContinueWith(t =>
                 {
                     // Runs whenever the consumer ends. It records any error, releases
-                    // WaitForAllInserted and closes the buffer so that later Add calls return
-                    // without queuing.
+                    // WaitForAllInserted even with notices left unsaved, and closes the buffer so
+                    // that later Add calls return without queuing. Dispose disposes the buffer.
                     if (t.Exception != null)
                     {
                         Exception = t.Exception;
                         Logger?.Error(t.Exception, "SsNotificationServiceのinsertBuffer処理タスクで例外が発生");
                     }
-                    if (_insertBuffer.Count == 0)
-                        _befferZeroSwitch.Set();
+                    _befferZeroSwitch.Set();
                     if (!_insertBuffer.IsAddingCompleted)
                     {
                         _insertBuffer.CompleteAdding();
-                        _insertBuffer.Dispose();
                     }
 
                 });

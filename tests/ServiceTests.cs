@@ -128,6 +128,25 @@ namespace Notifications.Tests
         }
 
         [Fact]
+        public void AfterTheConsumerFaultsWaitingReturnsAndLaterNoticesAreDroppedQuietly()
+        {
+            using var gate = new ManualResetEventSlim();
+            _service.SubscribeNewPopupMessage(m =>
+            {
+                gate.Wait();
+                throw new InvalidOperationException();
+            });
+            _service.Start();
+            _service.NoticePopup("ja", "faults", "", "");
+            _service.NoticePopup("ja", "left queued", "", "");
+            gate.Set();
+
+            Assert.True(Task.Run(_service.WaitForAllInserted).Wait(TimeSpan.FromSeconds(10)));
+            Assert.NotNull(_service.Exception);
+            _service.NoticePopup("ja", "after the fault", "", "");
+        }
+
+        [Fact]
         public void ImportFromYamlTurnsLfIntoCrLfPublishesAndLeavesTheServiceRunning()
         {
             _service.Import(new NotificationDocument());

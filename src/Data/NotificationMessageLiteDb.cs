@@ -117,7 +117,7 @@ namespace YahooCampaignEditor.Notifications.Data
                 }
                 finally
                 {
-                    _threadLocalDb.Value.Dispose();
+                    _threadLocalDb.Value?.Dispose();
                     _threadLocalDb.Value = null;
                 }
             }
@@ -192,7 +192,8 @@ namespace YahooCampaignEditor.Notifications.Data
         /// </summary>
         public void MigrationOnce()
         {
-            MigrationOnce(new LiteDatabase(new ConnectionString(_filePath) { Connection = ConnectionType.Shared }));
+            using var db = new LiteDatabase(new ConnectionString(_filePath) { Connection = ConnectionType.Shared });
+            MigrationOnce(db);
         }
 
         private void OnMessageCollection(Action<ILiteCollection<NotificationMessage>> action)
