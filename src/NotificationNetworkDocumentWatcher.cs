@@ -79,9 +79,9 @@ namespace YahooCampaignEditor.Notifications
             }
             catch (AggregateException aEx)
             {
-                if (aEx.InnerException is HttpRequestException qEx)
+                if (aEx.InnerException is HttpRequestException httpEx)
                 {
-                    Logger?.Error(qEx, _url + "が取得できませんでした。");
+                    Logger?.Error(httpEx, _url + "が取得できませんでした。");
                     // Only a failed HTTP request pauses fetching, for three hours. Other errors
                     // are logged and retried on the next tick.
                     StopFor = DateTime.Now.AddHours(3);

@@ -23,7 +23,7 @@ namespace YahooCampaignEditor.Notifications
         /// Signalled while the insert buffer is empty. Add resets it and the consumer sets it after
         /// saving the last queued notice, or when it ends, which is what WaitForAllInserted waits on.
         /// </summary>
-        private readonly ManualResetEventSlim _befferZeroSwitch = new ManualResetEventSlim(true);
+        private readonly ManualResetEventSlim _bufferZeroSwitch = new ManualResetEventSlim(true);
 
         private readonly object _disposingLockObj = new object();
 
@@ -122,7 +122,7 @@ namespace YahooCampaignEditor.Notifications
                         }
                     }
                     if (_insertBuffer.Count == 0)
-                        _befferZeroSwitch.Set();
+                        _bufferZeroSwitch.Set();
                 }
             })
                 .ContinueWith(t =>
@@ -135,7 +135,7 @@ namespace YahooCampaignEditor.Notifications
                         Exception = t.Exception;
                         Logger?.Error(t.Exception, "SsNotificationServiceのinsertBuffer処理タスクで例外が発生");
                     }
-                    _befferZeroSwitch.Set();
+                    _bufferZeroSwitch.Set();
                     if (!_insertBuffer.IsAddingCompleted)
                     {
                         _insertBuffer.CompleteAdding();
@@ -235,7 +235,7 @@ namespace YahooCampaignEditor.Notifications
                 return;
             // Reset before adding. Resetting afterwards could undo the Set the consumer makes once
             // it has already drained this notice, leaving WaitForAllInserted blocked.
-            _befferZeroSwitch.Reset();
+            _bufferZeroSwitch.Reset();
             _insertBuffer.Add(message);
         }
 
@@ -300,7 +300,7 @@ namespace YahooCampaignEditor.Notifications
         public void DeleteExpiredMessages() => _storage.DeleteIfExpired();
         ~NotificationService() => Dispose();
 
-        public void WaitForAllInserted() => _befferZeroSwitch.Wait();
+        public void WaitForAllInserted() => _bufferZeroSwitch.Wait();
 
         /// <summary>
         /// Runs for every saved or replayed notice, and the expiry delete applies whether or not

@@ -53,10 +53,10 @@ namespace YahooCampaignEditor.Notifications.Data
                 {
                     // 管理者である店舗作成時のインポートにて意図せず未読上書きされないよう、
                     // バージョンが上位の場合以外は各ユーザ間の未読/既読情報を維持する
-                    var lead = collection.FindById(message.Ulid);
-                    if (lead is null == false && lead.Ver >= message.Ver)
+                    var stored = collection.FindById(message.Ulid);
+                    if (stored is null == false && stored.Ver >= message.Ver)
                     {
-                        message.Read = lead.Read;
+                        message.Read = stored.Read;
                     }
                 }
 
@@ -166,8 +166,8 @@ namespace YahooCampaignEditor.Notifications.Data
             {
                 // 別プロセスと並行稼働している間に別プロセス/別インスタンスでこのメソッドが呼ばれることを防ぐ。
                 // 片方が途中で失敗した場合に開く側のプロセスでリトライされてほしいため別プロセスからの同時実行に対してはスルー。
-                using var mutex = new Mutex(true, typeof(NotificationMessageLiteDb).FullName + ".Migration", out var newThread);
-                if (newThread)
+                using var mutex = new Mutex(true, typeof(NotificationMessageLiteDb).FullName + ".Migration", out var createdNew);
+                if (createdNew)
                 {
                     try
                     {
@@ -214,8 +214,8 @@ namespace YahooCampaignEditor.Notifications.Data
 
         private T OnMessageCollection<T>(Func<ILiteCollection<NotificationMessage>, T> func)
         {
-            var unLockedDb = _threadLocalDb.Value;
-            var lockedOrNewDb = unLockedDb ?? NewDb();
+            var lockedDb = _threadLocalDb.Value;
+            var lockedOrNewDb = lockedDb ?? NewDb();
             try
             {
                 var collection = lockedOrNewDb.GetCollection<NotificationMessage>("messages");
@@ -224,7 +224,7 @@ namespace YahooCampaignEditor.Notifications.Data
             }
             finally
             {
-                if (unLockedDb is null)
+                if (lockedDb is null)
                 {
                     lockedOrNewDb.Dispose();
                 }
