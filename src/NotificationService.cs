@@ -177,7 +177,7 @@ namespace YahooCampaignEditor.Notifications
                             }
                             // DisposeTimeoutSecond of -1 waits without limit. Otherwise seconds
                             // become milliseconds, e.g. 5 gives 5000.
-                            _insertBufferTask.Wait(DisposeTimeoutSecond == -1 ? -1 : DisposeTimeoutSecond * 1000);
+                            _insertBufferTask.Wait(DisposeTimeoutSecond == -1 ? Timeout.Infinite : DisposeTimeoutSecond * 1000);
                             _insertBuffer?.Dispose();
                         }
                         catch

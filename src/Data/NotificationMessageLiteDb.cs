@@ -28,7 +28,7 @@ namespace YahooCampaignEditor.Notifications.Data
         {
         }
 
-        public NotificationMessageLiteDb(string filePath, INotificationLiteDbMigratorFactory? migratorFactory)
+        public NotificationMessageLiteDb(string filePath, INotificationLiteDbMigratorFactory migratorFactory)
         {
             _filePath = filePath;
             _migratorFactory = migratorFactory;

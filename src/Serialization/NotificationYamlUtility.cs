@@ -9,8 +9,7 @@ namespace YahooCampaignEditor.Notifications.Serialization
     {
         public static string ToYaml(NotificationDocument doc)
         {
-            var textSerializer = new SerializerBuilder().Build().Serialize(doc);
-            return textSerializer;
+            return new SerializerBuilder().Build().Serialize(doc);
         }
 
 
@@ -20,8 +19,7 @@ namespace YahooCampaignEditor.Notifications.Serialization
         /// </summary>
         public static NotificationDocument FromYaml(string notificationDocument)
         {
-            var deserializer = new DeserializerBuilder().Build().Deserialize<NotificationDocument>(notificationDocument);
-            return deserializer.ReplaceLFtoCRLF();
+            return new DeserializerBuilder().Build().Deserialize<NotificationDocument>(notificationDocument).ReplaceLFtoCRLF();
         }
     }
 }
